@@ -54,7 +54,9 @@ public class UninstallTests
     {
         AppDomain domain = AppDomain.CreateDomain("registry", null, AppDomain.CurrentDomain.BaseDirectory, null, false);
         domain.DoCallBack(() => AppDomain.CurrentDomain.SetData("value", Registry.CurrentUser.OpenSubKey(RunKeyPath).GetValue("GameAudioSwitch")));
-        return domain.GetData("value");
+        object value = domain.GetData("value");
+        AppDomain.Unload(domain);
+        return value;
     }
 
     private static void WaitGone(string path)

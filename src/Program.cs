@@ -108,6 +108,9 @@ namespace AudioSwitchUninstall
                     "powershell.exe",
                     "-NoProfile -WindowStyle Hidden -EncodedCommand " + encoded);
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
+                // Started from the install folder, PowerShell would inherit it as its working
+                // directory, which holds the folder in use so it could not be removed.
+                psi.WorkingDirectory = Path.GetTempPath();
                 Process.Start(psi);
             }
             catch
